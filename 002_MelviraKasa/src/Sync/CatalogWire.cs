@@ -10,11 +10,11 @@ namespace Melvira.Kasa.Sync;
 /// Katalog kakav server isporucuje pri sync pull-u: tenant + ovlascena
 /// lokacija + proizvodi + blagajnici + pravilo zakljucavanja PIN-a.
 internal sealed record CatalogWire(
-    [property: JsonRequired] TenantWire Tenant,
-    [property: JsonRequired] LocationWire Location,
-    [property: JsonRequired] IReadOnlyList<ProductWire> Products,
-    [property: JsonRequired] IReadOnlyList<CashierWire> Cashiers,
-    [property: JsonRequired] PinWire Pin)
+    [property: JsonRequired] CatalogWire.TenantWire Tenant,
+    [property: JsonRequired] CatalogWire.LocationWire Location,
+    [property: JsonRequired] IReadOnlyList<CatalogWire.ProductWire> Products,
+    [property: JsonRequired] IReadOnlyList<CatalogWire.CashierWire> Cashiers,
+    [property: JsonRequired] CatalogWire.PinWire Pin)
 {
     /// Proverava i prevodi u lokalni katalog. Los server odgovor (nepoznat
     /// format, namerno losi podaci) ne sme da ostavi kasu u poluzavrsenom stanju:

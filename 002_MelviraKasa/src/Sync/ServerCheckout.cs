@@ -211,7 +211,7 @@ public sealed class ServerCheckout : IKasaCheckout
             InvoiceKind.Training => "training",
             _ => "advance",
         },
-        ["transaction_type"] = draft.Transaction is Transaction.Sale ? "sale" : "refund",
+        ["transaction_type"] = draft.Transaction is TransactionKind.Sale ? "sale" : "refund",
         ["buyer_id"] = draft.BuyerId,
         ["buyer_cost_center_id"] = draft.BuyerCostCenterId,
         ["referent_document_number"] = referent?.Number,
@@ -307,7 +307,7 @@ public sealed class ServerCheckout : IKasaCheckout
         return new PfrRejectedException(message);
     }
 
-    private static string? Message(string body)
+    internal static string? Message(string body)
     {
         try
         {

@@ -1,4 +1,3 @@
-using Melvira.Kasa.Fiscal.Protocol;
 using Melvira.Kasa.Fiscal.Tax;
 
 namespace Melvira.Kasa.Fiscal.Invoices;

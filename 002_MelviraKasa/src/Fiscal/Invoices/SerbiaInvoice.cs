@@ -187,5 +187,8 @@ public sealed class InvoiceErrors
 
 public sealed class InvalidInvoiceException : Exception
 {
+    public InvalidInvoiceException(IReadOnlyDictionary<string, IReadOnlyList<string>> errors)
+        : base(string.Join(" ", errors.Values.SelectMany(messages => messages))) => Errors = errors;
+
     public IReadOnlyDictionary<string, IReadOnlyList<string>> Errors { get; }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Melvira.Kasa.Fiscal.Http;
 using Melvira.Kasa.Fiscal.Invoices;
 using Melvira.Kasa.Fiscal.Tax;
 
@@ -45,4 +44,22 @@ public static class JournalReferent
         // never match.
         return document.RootElement.TryGetProperty("referentDocumentNumber", out var value) && value.ValueKind == JsonValueKind.String && value.GetString() == number;
     }
+}
+
+// Dnevnik kase: pokušaji, izdati računi i njihov prenos na server.
+public interface IReceiptJournal
+{
+    IssueAttempt? Pending { get; }
+
+    IReadOnlyList<IssuedReceipt> Issued();
+
+    bool IsSynced(string requestId);
+
+    void MarkSynced(string requestId);
+
+    void Begin(IssueAttempt attempt);
+
+    void Complete(IssueAttempt attempt, LpfrInvoiceResult result);
+
+    void Reject(IssueAttempt attempt, string message);
 }

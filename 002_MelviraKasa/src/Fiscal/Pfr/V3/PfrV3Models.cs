@@ -85,3 +85,28 @@ public sealed record TrainingAttempt(
     string CardUid,
     decimal Total,
     byte[] RequestBody);
+
+/// <summary>The rate group in force: the status's currentTaxRates.</summary>
+public sealed record LpfrTaxRateGroup(
+    [property: JsonRequired] int GroupId,
+    [property: JsonRequired] IReadOnlyList<LpfrTaxCategory> TaxCategories);
+
+/// <summary>categoryType codes of a tax category.</summary>
+public static class LpfrTaxClass
+{
+    public const int VatRate = 0;
+    public const int AmountSpecificExcises = 2;
+}
+
+/// <summary>The L-PFR status: card, general status codes and the rates in force.</summary>
+public sealed record LpfrStatus(
+    bool IsPinRequired,
+    [property: JsonRequired, JsonPropertyName("gsc")] IReadOnlyList<string> GeneralStatusCodes,
+    string? Uid,
+    LpfrTaxRateGroup? CurrentTaxRates);
+
+/// <summary>paymentType codes offered by the training window.</summary>
+public enum TrainingPayment { Cash = 1, Card = 2, Voucher = 5 }
+
+/// <summary>invoiceType codes of a sandbox sale.</summary>
+public enum SandboxSaleType { Normal = 0, Proforma = 1, Training = 3 }
