@@ -1,5 +1,5 @@
 // Stand-ins for the two outside parties of MELVIRA Kasa, for development and tests only: the tax
-// authority's sandbox L-PFR (LpfrStandIn.cs). Neither is the real service; state is kept in memory.
+// authority's sandbox L-PFR (LpfrStandIn.cs) and the shop's server (ServerStandIn.cs). Neither is the real service; state is kept in memory.
 using Melvira.Kasa.Stubs;
 
 StandIns.Create(args).Run();
@@ -13,6 +13,7 @@ namespace Melvira.Kasa.Stubs
             var app = WebApplication.CreateBuilder(
                 new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory }).Build();
             LpfrStandIn.Map(app);
+            ServerStandIn.Map(app);
             return app;
         }
     }
