@@ -38,4 +38,17 @@ internal sealed record LpfrSandboxSettings(string Address, string Pin)
         try { return JsonSerializer.Deserialize<LpfrSandboxSettings>(bytes); }
         finally { CryptographicOperations.ZeroMemory(bytes); }
     }
+
+    /// <summary>Protected for the current Windows user like Load expects; the plain buffer is zeroed.</summary>
+    public void Save()
+    {
+        Directory.CreateDirectory(ProtectedTrainingJournal.AppDataPath);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(this);
+        try
+        {
+            File.WriteAllBytes(FileName + ".novo", ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
+            File.Move(FileName + ".novo", FileName, overwrite: true);
+        }
+        finally { CryptographicOperations.ZeroMemory(bytes); }
+    }
 }

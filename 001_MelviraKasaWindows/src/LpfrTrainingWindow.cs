@@ -95,6 +95,7 @@ public partial class LpfrTrainingWindow : Window
         await Run(async (device, address) =>
         {
             var pin = Pin.Password;
+            var typed = pin.Length != 0;
             // The box is cleared before validation, so the typed PIN is gone even when it is
             // rejected or the request fails.
             Pin.Clear();
@@ -121,6 +122,10 @@ public partial class LpfrTrainingWindow : Window
                         ? "Kartica je zaključana."
                         : $"L-PFR je vratio PIN status {result.Code}.";
                 return;
+            }
+            if (typed)
+            {
+                new LpfrSandboxSettings(address.AbsoluteUri, pin).Save();
             }
             await DisplayStatus(device);
         });
