@@ -17,10 +17,13 @@ internal sealed record KasaSettings(Uri? Api, string? Printer, int PaperWidth, b
 
     private static KasaSettings Default => new(null, null, 384, false);
 
-    public void Save()
+    public void Save() => WriteFile(FileName, JsonSerializer.SerializeToUtf8Bytes(this));
+
+    /// <summary>Written beside the target and moved into place, so a crash never leaves half a file.</summary>
+    public static void WriteFile(string path, byte[] bytes)
     {
-        Directory.CreateDirectory(Folder);
-        File.WriteAllBytes(FileName + ".novo", JsonSerializer.SerializeToUtf8Bytes(this));
-        File.Move(FileName + ".novo", FileName, overwrite: true);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path + ".novo", bytes);
+        File.Move(path + ".novo", path, overwrite: true);
     }
 }

@@ -92,9 +92,7 @@ public partial class KasaWindow : Window
             {
                 case CatalogResult.Updated updated:
                     catalog = updated.Catalog;
-                    Directory.CreateDirectory(KasaSettings.Folder);
-                    File.WriteAllBytes(CatalogFile + ".novo", JsonSerializer.SerializeToUtf8Bytes(catalog));
-                    File.Move(CatalogFile + ".novo", CatalogFile, overwrite: true);
+                    KasaSettings.WriteFile(CatalogFile, JsonSerializer.SerializeToUtf8Bytes(catalog));
                     Products.ItemsSource = catalog.Products;
                     break;
                 case CatalogResult.Revoked:

@@ -39,16 +39,6 @@ internal sealed record LpfrSandboxSettings(string Address, string Pin)
         finally { CryptographicOperations.ZeroMemory(bytes); }
     }
 
-    /// <summary>Protected for the current Windows user like Load expects; the plain buffer is zeroed.</summary>
-    public void Save()
-    {
-        Directory.CreateDirectory(ProtectedTrainingJournal.AppDataPath);
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(this);
-        try
-        {
-            File.WriteAllBytes(FileName + ".novo", ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
-            File.Move(FileName + ".novo", FileName, overwrite: true);
-        }
-        finally { CryptographicOperations.ZeroMemory(bytes); }
-    }
+    /// <summary>Protected for the current Windows user, as Load expects.</summary>
+    public void Save() => ProtectedTrainingJournal.Write(FileName, this);
 }
