@@ -36,13 +36,14 @@ public static class LpfrStandIn
         var uid = app.Configuration["Lpfr:Uid"] ?? throw new InvalidOperationException("Lpfr:Uid is not set.");
         var pin = app.Configuration["Lpfr:Pin"] ?? throw new InvalidOperationException("Lpfr:Pin is not set.");
         var devices = new ConcurrentDictionary<string, Device>();
+        Device Of(string name) => devices.GetOrAdd(name, _ => new Device());
         var api = app.MapGroup("/{name}/api/v3");
 
         api.MapGet("/attention", () => Results.Ok());
 
         api.MapGet("/status", (string name) =>
         {
-            var device = devices.GetOrAdd(name, _ => new Device());
+            var device = Of(name);
             lock (device)
                 return Results.Ok(new
                 {
@@ -65,7 +66,7 @@ public static class LpfrStandIn
         api.MapPost("/pin", async (string name, HttpRequest request) =>
         {
             var typed = await JsonSerializer.DeserializeAsync<string>(request.Body);
-            var device = devices.GetOrAdd(name, _ => new Device());
+            var device = Of(name);
             lock (device)
             {
                 if (device.WrongPins >= MaxWrongPins) return Results.Json("2110");
@@ -80,7 +81,7 @@ public static class LpfrStandIn
         {
             var requestId = request.Headers["RequestId"].ToString();
             var invoice = await JsonNode.ParseAsync(request.Body) as JsonObject;
-            var device = devices.GetOrAdd(name, _ => new Device());
+            var device = Of(name);
             lock (device)
             {
                 if (device.ByRequest.TryGetValue(requestId, out var done)) return Results.Json(done);
@@ -94,7 +95,7 @@ public static class LpfrStandIn
 
         api.MapGet("/invoices/request/{requestId}", (string name, string requestId) =>
         {
-            var device = devices.GetOrAdd(name, _ => new Device());
+            var device = Of(name);
             lock (device)
                 return device.ByRequest.TryGetValue(requestId, out var signed) ? Results.Json(signed) : Results.NotFound();
         });
@@ -158,14 +159,16 @@ public static class LpfrStandIn
         foreach (var item in items)
         {
             var amount = Number(item!["totalAmount"]);
+            var quantity = Number(item["quantity"]);
             var labels = item["labels"]!.AsArray().Select(l => l!.GetValue<string>()).ToList();
             text.AppendLine($"{item["name"]} ({string.Join(",", labels)})");
-            text.AppendLine($"  {Number(item["unitPrice"]):0.00} x {Number(item["quantity"])} = {amount:0.00}");
-            var excise = labels.Select(l => Rates.First(r => r.Label == l)).Where(r => r.Type == 2).ToList();
-            var vat = labels.Select(l => Rates.First(r => r.Label == l)).Where(r => r.Type != 2).ToList();
-            var baseAmount = amount - excise.Sum(r => r.Rate * Number(item["quantity"]));
+            text.AppendLine($"  {Number(item["unitPrice"]):0.00} x {quantity} = {amount:0.00}");
+            var rates = labels.Select(l => Rates.First(r => r.Label == l)).ToList();
+            var excise = rates.Where(r => r.Type == 2).ToList();
+            var vat = rates.Where(r => r.Type != 2).ToList();
+            var baseAmount = amount - excise.Sum(r => r.Rate * quantity);
             foreach (var rate in excise)
-                taxes[rate.Label] = taxes.GetValueOrDefault(rate.Label) + rate.Rate * Number(item["quantity"]);
+                taxes[rate.Label] = taxes.GetValueOrDefault(rate.Label) + rate.Rate * quantity;
             foreach (var rate in vat)
                 taxes[rate.Label] = taxes.GetValueOrDefault(rate.Label) + baseAmount * rate.Rate / (100 + vat.Sum(r => r.Rate));
         }

@@ -90,7 +90,8 @@ public static class ServerStandIn
                 if (errors.Count > 0) return Results.Json(new { message = "Račun nije ispravan.", errors }, statusCode: 422);
 
                 if (refund) issued[referent] = (original.Total, original.Refunded + total);
-                var number = $"{signer}-{signer}-{invoices.Count + 1}";
+                var counter = invoices.Count + 1;
+                var number = $"{signer}-{signer}-{counter}";
                 issued[number] = (total, 0m);
                 var time = DateTimeOffset.Now.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz", CultureInfo.InvariantCulture);
                 var url = $"https://sandbox.suf.purs.gov.rs/v/?vl={Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(number + time)))}";
@@ -102,7 +103,7 @@ public static class ServerStandIn
                 {
                     ["status"] = "issued",
                     ["invoice_number"] = number,
-                    ["invoice_counter"] = $"{invoices.Count + 1}/{invoices.Count + 1}",
+                    ["invoice_counter"] = $"{counter}/{counter}",
                     ["sdc_date_time"] = time,
                     ["total_amount"] = Money(total),
                     ["verification_url"] = url,
