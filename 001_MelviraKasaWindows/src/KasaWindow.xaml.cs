@@ -300,24 +300,7 @@ public partial class KasaWindow : Window
         }
     }
 
-    private static BitmapSource? Qr(IssuedReceipt receipt)
-    {
-        try
-        {
-            using var stream = new MemoryStream(Convert.FromBase64String(receipt.Receipt.VerificationQrCode ?? ""));
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = stream;
-            image.EndInit();
-            image.Freeze();
-            return image;
-        }
-        catch (Exception error) when (error is FormatException or NotSupportedException or IOException or InvalidDataException)
-        {
-            return null;
-        }
-    }
+    private static BitmapSource? Qr(IssuedReceipt receipt) => LpfrTrainingWindow.DecodeQr(receipt.Receipt.VerificationQrCode ?? "");
 
     private void JournalClick(object sender, RoutedEventArgs e)
     {

@@ -301,14 +301,20 @@ public partial class LpfrTrainingWindow : Window
     {
         ReceiptNumber.Text = receipt.InvoiceNumber;
         ReceiptJournal.Text = receipt.Journal;
-        PrintReceiptButton.IsEnabled = false;
-        ReceiptQr.Visibility = Visibility.Collapsed;
-        ReceiptQr.Source = null;
+        // Any decode failure leaves the QR hidden and printing disabled, while the receipt
+        // number and journal stay shown.
+        ReceiptQr.Source = DecodeQr(receipt.VerificationQrCode);
+        ReceiptQr.Visibility = ReceiptQr.Source is null ? Visibility.Collapsed : Visibility.Visible;
+        PrintReceiptButton.IsEnabled = ReceiptQr.Source is not null;
+        return ReceiptQr.Source is not null;
+    }
+
+    /// <summary>The receipt's QR image from its base64 text, or null when it does not decode.</summary>
+    internal static BitmapSource? DecodeQr(string base64)
+    {
         try
         {
-            // Any decode failure leaves the QR hidden and printing disabled, while the receipt
-            // number and journal stay shown.
-            var image = new MemoryStream(Convert.FromBase64String(receipt.VerificationQrCode));
+            var image = new MemoryStream(Convert.FromBase64String(base64));
             using (image)
             {
                 var source = new BitmapImage();
@@ -319,15 +325,13 @@ public partial class LpfrTrainingWindow : Window
                 source.StreamSource = image;
                 source.EndInit();
                 source.Freeze();
-                ReceiptQr.Source = source;
-                ReceiptQr.Visibility = Visibility.Visible;
-                PrintReceiptButton.IsEnabled = true;
+                return source;
             }
         }
         catch (Exception error) when (error is FormatException or NotSupportedException or IOException or InvalidDataException)
         {
+            return null;
         }
-        return ReceiptQr.Source is not null;
     }
 
     private async void PrintReceipt(object sender, RoutedEventArgs e)
