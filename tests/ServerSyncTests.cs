@@ -1,6 +1,8 @@
 using Melvira.Kasa.Fiscal.Invoices;
 using Melvira.Kasa.Fiscal.Pfr.V3;
 using Melvira.Kasa.Sync;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace Melvira.Kasa.Tests;
 
@@ -41,6 +43,21 @@ public class ServerSyncTests(StandInFixture standIns) : IDisposable
         Assert.IsType<CatalogResult.Revoked>(await api.PullCatalogAsync("opozvan", catalog.ETag));
         using var closed = new DeviceApi(new Uri("http://127.0.0.1:1/"));
         Assert.IsType<CatalogResult.Offline>(await closed.PullCatalogAsync(pairing.Token, null));
+    }
+
+    [Theory]
+    [InlineData("""[{"id":"c-1","name":"Ana","role":"owner"}]""", "[]")]
+    [InlineData("[]", """[{"id":"p-1","code":"001","name":"Hleb","unit":"kom","labels":[],"favorite":true}]""")]
+    public async Task CatalogMissingACashierHashOrAPriceIsRefused(string cashiers, string products)
+    {
+        await using var server = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        server.MapGet("/api/v1/sync/catalog", () => Results.Text($$$"""
+            {"tenant":{"id":"t-1","name":"Radnja","pib":"100000008"},"location":{"id":"l-1","name":"Kasa"},
+             "products":{{{products}}},"cashiers":{{{cashiers}}},"pin":{"max_attempts":3,"lockout_minutes":5}}
+            """, "application/json"));
+        await server.StartAsync();
+        using var api = new DeviceApi(new Uri(server.Urls.First()));
+        await Assert.ThrowsAsync<InvalidDataException>(() => api.PullCatalogAsync("t", null));
     }
 
     [Fact]

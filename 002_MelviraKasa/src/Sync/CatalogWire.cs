@@ -25,6 +25,8 @@ internal sealed record CatalogWire(
         // Zero attempts or zero lockout minutes are rejected.
         if (Tenant.Id is null || Tenant.Name is null || Tenant.Pib is null
             || Location.Id is null || Location.Name is null
+            || Products.Any(p => p.Price is null)
+            || Cashiers.Any(c => c.Id is null || c.Name is null || c.PinHash is null)
             || Pin.MaxAttempts < 1 || Pin.LockoutMinutes < 1)
         {
             throw new InvalidDataException("Server je vratio nepotpune podatke kase.");
