@@ -160,6 +160,8 @@ public class InvoiceRulesTests
     [InlineData("12:100000008:12345", null)]
     [InlineData("12:100000008:1234", "Za šifru 12")]
     [InlineData("11:123", "JMBG ima 13 cifara.")]
+    [InlineData("11:1234567890123\n", "JMBG ima 13 cifara.")]
+    [InlineData("30:AB12\n", "nedozvoljene")]
     [InlineData("99:123", "Šifra ID-a kupca 99")]
     [InlineData("30:AB 12", "nedozvoljene")]
     [InlineData("10-100000008", "u obliku")]

@@ -121,13 +121,13 @@ public static partial class BuyerIdentification
     /// characters are allowed.
     /// </summary>
     [GeneratedRegex(@"^(\d{2}):(.+)$", RegexOptions.Singleline)] private static partial Regex Format();
-    [GeneratedRegex(@"^\d{13}$")] private static partial Regex Jmbg();
-    [GeneratedRegex(@"^(\d{9}):(\d{5})$")] private static partial Regex PibJbkjs();
+    [GeneratedRegex(@"^\d{13}\z")] private static partial Regex Jmbg();
+    [GeneratedRegex(@"^(\d{9}):(\d{5})\z")] private static partial Regex PibJbkjs();
     /// <summary>
     /// Starts with an ASCII letter or digit, then letters, digits, hyphens, slashes and dots.
     /// </summary>
-    [GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9\-/.]*$")] private static partial Regex Document();
-    [GeneratedRegex(@"^(\d{8})_(\d{8})$")] private static partial Regex Period();
+    [GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9\-/.]*\z")] private static partial Regex Document();
+    [GeneratedRegex(@"^(\d{8})_(\d{8})\z")] private static partial Regex Period();
 }
 
 /// <summary>The PIB check-digit rule.</summary>
