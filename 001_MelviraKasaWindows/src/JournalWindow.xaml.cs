@@ -114,8 +114,8 @@ public partial class JournalWindow : Window
         }
         else
         {
-            Message.Text = error ?? "Račun nije izdat.";
             Load();
+            Message.Text = error ?? "Račun nije izdat.";
         }
     }
 
