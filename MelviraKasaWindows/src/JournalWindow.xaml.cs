@@ -149,7 +149,7 @@ public partial class JournalWindow : Window
 
         private static string Label(InvoiceKind kind, TransactionKind tx)
         {
-            var kind_ = kind switch
+            var kindName = kind switch
             {
                 InvoiceKind.Normal => "Promet",
                 InvoiceKind.Proforma => "Predračun",
@@ -158,7 +158,7 @@ public partial class JournalWindow : Window
                 _ => "Avans",
             };
             // Any transaction that is not a sale is labelled as a refund.
-            return kind_ + (tx == TransactionKind.Sale ? " Prodaja" : " Refundacija");
+            return kindName + (tx == TransactionKind.Sale ? " Prodaja" : " Refundacija");
         }
     }
 

@@ -134,29 +134,29 @@ public partial class LpfrTrainingWindow : Window
     {
         var status = await device.GetStatusAsync();
         var selected = TaxLabel.SelectedItem as string;
-        var rates = status.CurrentTaxRates?.TaxCategories.SelectMany(category => category.TaxRates)
+        var labels = status.CurrentTaxRates?.TaxCategories.SelectMany(category => category.TaxRates)
             .Select(rate => rate.Label)
             .Distinct(StringComparer.Ordinal)
             .ToArray() ?? Array.Empty<string>();
-        TaxLabel.ItemsSource = rates;
+        TaxLabel.ItemsSource = labels;
         // The previous label is kept when the device still reports it. IndexOf gives -1 for a
         // missing or null selection, which falls back to the first label.
-        TaxLabel.SelectedIndex = Array.IndexOf(rates, selected);
-        if (TaxLabel.SelectedIndex < 0 && rates.Length != 0)
+        TaxLabel.SelectedIndex = Array.IndexOf(labels, selected);
+        if (TaxLabel.SelectedIndex < 0 && labels.Length != 0)
         {
             TaxLabel.SelectedIndex = 0;
         }
         // Any of these general status codes counts as not ready and takes precedence over the PIN
         // message.
-        var syncing = status.GeneralStatusCodes.Intersect(["1300", "2110", "2210"]).Any();
+        var cardProblem = status.GeneralStatusCodes.Intersect(["1300", "2110", "2210"]).Any();
         var pinRequired = status.IsPinRequired || status.GeneralStatusCodes.Contains("1500");
         // Issuing needs a card UID and at least one tax label, because AddLine cannot build a line
         // without a label.
-        ready = !syncing && !pinRequired && status.Uid is not null && rates.Length != 0;
+        ready = !cardProblem && !pinRequired && status.Uid is not null && labels.Length != 0;
         StatusMessage.Text =
             ready
                 ? $"L-PFR je spreman · kartica {status.Uid}"
-                : syncing
+                : cardProblem
                     ? "Proverite karticu u razvojnom L-PFR-u."
                     : pinRequired
                         ? "L-PFR zahteva PIN razvojne kartice."

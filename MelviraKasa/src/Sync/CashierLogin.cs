@@ -9,15 +9,15 @@ namespace Melvira.Kasa.Sync;
 /// </summary>
 public sealed class CashierLogin
 {
-    private LocalCatalog cl;
-    public CashierLogin(LocalCatalog catalog) { cl = catalog; }
+    private LocalCatalog catalog;
+    public CashierLogin(LocalCatalog catalog) { this.catalog = catalog; }
 
     public CatalogCashier? Identify(string pin)
     {
         // Only 3 to 8 ASCII digits reach BCrypt; "12" or "12a4" returns null at once.
         if (pin.Length < 3 || pin.Length > 8 || pin.Any(static c => !char.IsAsciiDigit(c))) return null;
 
-        return cl.Cashiers.FirstOrDefault(c =>
+        return catalog.Cashiers.FirstOrDefault(c =>
         {
             // An unparseable stored hash counts as no match, so the scan moves on to the next
             // cashier.

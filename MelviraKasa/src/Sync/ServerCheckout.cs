@@ -53,9 +53,9 @@ public sealed class ServerCheckout : IKasaCheckout
     {
         // A new receipt must not start while an earlier outcome is unknown. The pending request id
         // is handed back so the caller can run RecoverAsync instead of issuing twice.
-        if (journal.Pending is { } busy)
+        if (journal.Pending is { } pending)
         {
-            throw new OutcomeUnknownException(busy.RequestId);
+            throw new OutcomeUnknownException(pending.RequestId);
         }
         if (cashierId is null)
         {

@@ -59,9 +59,9 @@ public static class TaxCalculator
     private static Dictionary<string, decimal> ItemTaxes(TaxableLine line, Dictionary<string, (Pfr.V3.LpfrTaxCategory Category, decimal Rate)> known)
     {
         // Per-unit excises are subtracted from the amount first, so the VAT base excludes them.
-        var c = line.TotalAmount;                                                       // iznos umanjen za trošarine po mjeri
-        var cat2 = 0m;                                                                  // zbroj stopa poreza na promet
-        var cat1 = 0m;                                                                  // zbroj ostalih stopa
+        var amount = line.TotalAmount;                                                  // iznos umanjen za trošarine po mjeri
+        var vatRates = 0m;                                                              // zbroj stopa poreza na promet
+        var otherRates = 0m;                                                            // zbroj ostalih stopa
         var taxes = new Dictionary<string, decimal>();
         foreach (var label in line.Labels)
         {
@@ -69,20 +69,20 @@ public static class TaxCalculator
             switch (category.CategoryType)
             {
                 case Pfr.V3.LpfrTaxClass.VatRate:                                          // Stopa poreza na promet
-                    cat2 += rate;
+                    vatRates += rate;
                     break;
                 case Pfr.V3.LpfrTaxClass.AmountSpecificExcises:                            // Trošarina po mjeri
                     taxes[label] = rate * line.Quantity;
-                    c -= taxes[label];
+                    amount -= taxes[label];
                     break;
                 default:
-                    cat1 += rate;
+                    otherRates += rate;
                     break;
             }
         }
         // Example: total 120 with one 20% VAT label gives a base of 120*100/120 = 100 and a tax of
         // 20.
-        var costA = c * 100 / (100 + cat2);                                             // osnovica stope poreza na promet
+        var vatBase = amount * 100 / (100 + vatRates);                                  // osnovica stope poreza na promet
         foreach (var label in line.Labels)
         {
             var (category, rate) = known[label];
@@ -90,9 +90,9 @@ public static class TaxCalculator
             // their combined rate.
             taxes[label] = category.CategoryType switch
             {
-                Pfr.V3.LpfrTaxClass.VatRate => costA * rate / 100,                      // Stopa poreza na promet
+                Pfr.V3.LpfrTaxClass.VatRate => vatBase * rate / 100,                    // Stopa poreza na promet
                 Pfr.V3.LpfrTaxClass.AmountSpecificExcises => taxes[label],             // Trošarina po mjeri
-                _ => costA * rate / (100 + cat1),
+                _ => vatBase * rate / (100 + otherRates),
             };
         }
         // Rounding is done per label on each line, so the label, category and grand totals add up

@@ -30,9 +30,9 @@ public static class JournalReferent
     {
         // Only refunds of the same invoice kind that point to this receipt's number are counted.
         // With none, the sum is 0.
-        var related = journal.Issued().Where(r => r.Attempt.Transaction == TransactionKind.Refund && r.Attempt.Kind == original.Attempt.Kind && ReferencesNumber(r, original.Receipt.InvoiceNumber))
+        var alreadyRefunded = journal.Issued().Where(r => r.Attempt.Transaction == TransactionKind.Refund && r.Attempt.Kind == original.Attempt.Kind && ReferencesNumber(r, original.Receipt.InvoiceNumber))
                              .Sum(r => r.Attempt.Total);
-        return new ReferentDocument(original.Receipt.InvoiceNumber, original.Receipt.SdcDateTime, original.Attempt.Kind, original.Attempt.Transaction, original.Attempt.Total, related, false);
+        return new ReferentDocument(original.Receipt.InvoiceNumber, original.Receipt.SdcDateTime, original.Attempt.Kind, original.Attempt.Transaction, original.Attempt.Total, alreadyRefunded, false);
     }
 
     private static bool ReferencesNumber(IssuedReceipt receipt, string number)

@@ -184,7 +184,7 @@ public sealed class LpfrTrainingCheckout
     {
         // Checked again because callers awaited the device since their own check, and related
         // invoices arrive here without one.
-        if (journal.Pending is { } attentionPending) throw new OutcomeUnknownException(attentionPending.RequestId);
+        if (journal.Pending is { } pending) throw new OutcomeUnknownException(pending.RequestId);
 
         // Attention runs before journaling, so its failure leaves no pending attempt.
         await device.AttentionAsync(cancellationToken);
@@ -224,8 +224,8 @@ public sealed class LpfrTrainingCheckout
             if (!string.Equals(current.Uid, attempt.CardUid, StringComparison.Ordinal))
                 throw new InvalidOperationException("Za proveru računa vratite istu karticu u L-PFR.");
             // Any invoice the device returns still has to pass Finish.
-            if (await device.FindLastSignedInvoiceAsync(attempt.RequestId, cancellationToken) is { } retried)
-                return Finish(attempt, retried);
+            if (await device.FindLastSignedInvoiceAsync(attempt.RequestId, cancellationToken) is { } found)
+                return Finish(attempt, found);
             // Finding nothing does not prove nothing was signed, so the attempt stays pending.
             throw new OutcomeUnknownException(attempt.RequestId);
         }
@@ -255,8 +255,8 @@ public sealed class LpfrTrainingCheckout
             !string.Equals(signed.SignedBy, attempt.CardUid, StringComparison.Ordinal) ||
             string.IsNullOrWhiteSpace(signed.Journal) ||
             string.IsNullOrWhiteSpace(signed.VerificationQrCode) ||
-            !Uri.TryCreate(signed.VerificationUrl, UriKind.Absolute, out var qrUri) ||
-            qrUri.Scheme != Uri.UriSchemeHttps
+            !Uri.TryCreate(signed.VerificationUrl, UriKind.Absolute, out var verificationUri) ||
+            verificationUri.Scheme != Uri.UriSchemeHttps
         ) throw new InvalidDataException("L-PFR odgovor nije dovoljan za potvrdu računa.");
         // Completion is recorded only after every check passes.
         journal.Complete(attempt, signed);
