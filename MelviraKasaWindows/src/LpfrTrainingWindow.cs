@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using Melvira.Kasa.Fiscal.Invoices;
 using Melvira.Kasa.Fiscal.Pfr.V3;
 
 namespace Melvira.Kasa.Windows;
@@ -272,8 +273,8 @@ public partial class LpfrTrainingWindow : Window
         // invoiceType is not 2 and referentDocumentNumber matches.
         using var document = JsonDocument.Parse(saved.Attempt.RequestBody);
         var root = document.RootElement;
-        return root.GetProperty("transactionType").GetInt32() == 1 &&
-               root.GetProperty("invoiceType").GetInt32() != 2 &&
+        return root.GetProperty("transactionType").GetInt32() == (int)TransactionKind.Refund &&
+               root.GetProperty("invoiceType").GetInt32() != (int)InvoiceKind.Copy &&
                root.TryGetProperty("referentDocumentNumber", out var reference) &&
                reference.GetString() == number;
     }
@@ -461,10 +462,10 @@ public partial class LpfrTrainingWindow : Window
                 // Refund is offered only for an original with transactionType 0 and invoiceType
                 // other than 2 that has no saved refund. Copy is offered only for invoiceType 0.
                 Refund.IsEnabled =
-                    type != 2 &&
-                    document.RootElement.GetProperty("transactionType").GetInt32() == 0 &&
+                    type != (int)InvoiceKind.Copy &&
+                    document.RootElement.GetProperty("transactionType").GetInt32() == (int)TransactionKind.Sale &&
                     !issued.Any(saved => IsRefundOf(saved, original.Receipt.InvoiceNumber));
-                Copy.IsEnabled = type == 0;
+                Copy.IsEnabled = type == (int)InvoiceKind.Normal;
             }
         }
         catch (Exception error) when (

@@ -313,17 +313,17 @@ public static partial class InvoiceRules
         // Code 60 is allowed only on a normal refund; every other code is allowed only on a normal
         // sale.
         var code = BuyerIdentification.Code(buyerCostCenter);
-        var corporateTransaction = code == "60"
+        var corporateTransaction = code == BuyerIdentification.CorporateRefundPeriod
             ? TransactionKind.Refund
             : TransactionKind.Sale;
         if (draft.Kind != InvoiceKind.Normal || draft.Transaction != corporateTransaction)
             errors.Add(
                 "buyerCostCenterId",
-                code == "60"
+                code == BuyerIdentification.CorporateRefundPeriod
                     ? "Šifra 60 (period korporacijskih kartica) ide samo na Promet Refundaciju."
                     : "Opciono polje kupca ide samo na Promet Prodaju.");
 
-        if (code == "50" && draft.Payments.Any(p => p.Kind != PaymentKind.Voucher))
+        if (code == BuyerIdentification.CorporateCard && draft.Payments.Any(p => p.Kind != PaymentKind.Voucher))
             errors.Add("payments",
                 "Uz korporacijsku karticu (šifra 50) način plaćanja je uvek Vaučer.");
     }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Melvira.Kasa.Fiscal.Invoices;
 
 namespace Melvira.Kasa.Fiscal.Pfr.V3;
 
@@ -106,7 +107,7 @@ public sealed class LpfrTrainingCheckout
         var payload = JsonSerializer.SerializeToUtf8Bytes(new
         {
             invoiceType = (int)invoiceType,
-            transactionType = 0,
+            transactionType = (int)TransactionKind.Sale,
             payment = new[] { new { amount = invoiceType == SandboxSaleType.Proforma ? 0m : total, paymentType = (int)payment } },
             items = lines.Select(line => new { name = line.Name.Trim(), quantity = line.Quantity, unitPrice = line.UnitPrice, labels = new[] { line.TaxLabel }, totalAmount = line.Amount }),
         }, Json);
@@ -136,12 +137,12 @@ public sealed class LpfrTrainingCheckout
         var transaction = source.GetProperty("transactionType").GetInt32();
         // The || binds inside the refund branch. A copy needs an original of type 0; a refund
         // needs transaction 0 and a defined type.
-        if (copy ? kind != 0 : transaction != 0 ||
+        if (copy ? kind != (int)InvoiceKind.Normal : transaction != (int)TransactionKind.Sale ||
             !Enum.IsDefined((SandboxSaleType)kind))
             throw new InvalidOperationException("Izabrani račun ne podržava ovu radnju.");
         // Refunds of types 0 and 4 need two digits, a colon and 1-17 letters, digits or hyphens.
         // \A and \z keep a trailing newline out.
-        if (!copy && kind is 0 or 4 && (buyerId is null ||
+        if (!copy && kind is (int)InvoiceKind.Normal or (int)InvoiceKind.Advance && (buyerId is null ||
             !Regex.IsMatch(buyerId, "\\A[0-9]{2}:[A-Za-z0-9-]{1,17}\\z")))
             throw new InvalidOperationException("Za refundaciju unesite ID kupca u obliku šifra:broj.");
 
@@ -164,8 +165,8 @@ public sealed class LpfrTrainingCheckout
         // must be serialized before it is disposed at method exit.
         var body = new Dictionary<string, object?>
         {
-            ["invoiceType"] = copy ? 2 : kind,
-            ["transactionType"] = copy ? transaction : 1,
+            ["invoiceType"] = copy ? (int)InvoiceKind.Copy : kind,
+            ["transactionType"] = copy ? transaction : (int)TransactionKind.Refund,
             ["referentDocumentNumber"] = original.Receipt.InvoiceNumber,
             ["referentDocumentDT"] = original.Receipt.SdcDateTime,
             ["items"] = source.GetProperty("items"),
