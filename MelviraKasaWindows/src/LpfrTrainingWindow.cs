@@ -315,8 +315,7 @@ public partial class LpfrTrainingWindow : Window
     {
         try
         {
-            var image = new MemoryStream(Convert.FromBase64String(base64));
-            using (image)
+            using (var image = new MemoryStream(Convert.FromBase64String(base64)))
             {
                 var source = new BitmapImage();
                 source.BeginInit();

@@ -41,12 +41,12 @@ public sealed class ServerCheckout : IKasaCheckout
         this.clock = clock;
     }
 
-    public Melvira.Kasa.Fiscal.Invoices.ReferentDocument? ReferentFor(IssuedReceipt original)
+    public ReferentDocument? ReferentFor(IssuedReceipt original)
         => JournalReferent.For(journal, original);
 
     public async Task<IssuedReceipt> IssueAsync(
         InvoiceDraft draft,
-        Melvira.Kasa.Fiscal.Invoices.ReferentDocument? referent,
+        ReferentDocument? referent,
         string? cashierId,
         CancellationToken cancellationToken = default
     )
@@ -80,7 +80,7 @@ public sealed class ServerCheckout : IKasaCheckout
         // next IssueAsync is refused until then.
         journal.Begin(attempt);
 
-        (System.Net.HttpStatusCode Status, string Body) response;
+        (HttpStatusCode Status, string Body) response;
         try
         {
             response = await api.SendInvoiceAsync(
@@ -98,16 +98,16 @@ public sealed class ServerCheckout : IKasaCheckout
         // outside the try, so an unreadable 201 also leaves it pending.
         return response.Status switch
         {
-            System.Net.HttpStatusCode.Created => Finish(attempt, response.Body),
-            System.Net.HttpStatusCode.Accepted
+            HttpStatusCode.Created => Finish(attempt, response.Body),
+            HttpStatusCode.Accepted
                 => throw new OutcomeUnknownException(attempt.RequestId),
-            System.Net.HttpStatusCode.BadRequest
-                or System.Net.HttpStatusCode.Unauthorized
-                or System.Net.HttpStatusCode.Forbidden
-                or System.Net.HttpStatusCode.Conflict
-                or System.Net.HttpStatusCode.UnprocessableEntity
-                or System.Net.HttpStatusCode.TooManyRequests
-                or System.Net.HttpStatusCode.ServiceUnavailable
+            HttpStatusCode.BadRequest
+                or HttpStatusCode.Unauthorized
+                or HttpStatusCode.Forbidden
+                or HttpStatusCode.Conflict
+                or HttpStatusCode.UnprocessableEntity
+                or HttpStatusCode.TooManyRequests
+                or HttpStatusCode.ServiceUnavailable
                 => throw Rejected(attempt, response.Status, response.Body),
             _ => throw new OutcomeUnknownException(attempt.RequestId),
         };
@@ -127,7 +127,7 @@ public sealed class ServerCheckout : IKasaCheckout
             );
         }
 
-        (System.Net.HttpStatusCode Status, string Body) response;
+        (HttpStatusCode Status, string Body) response;
         try
         {
             response = await api.FindInvoiceAsync(token, attempt.RequestId, cancellationToken);
@@ -139,13 +139,13 @@ public sealed class ServerCheckout : IKasaCheckout
 
         // 404 means the server has no record of the request id. That is definite, so the attempt
         // is closed as rejected and the cashier may issue again.
-        if (response.Status == System.Net.HttpStatusCode.NotFound)
+        if (response.Status == HttpStatusCode.NotFound)
         {
             const string Gone = "Server nije primio račun. Račun NIJE izdat; izdajte ga ponovo.";
             journal.Reject(attempt, Gone);
             throw new PfrRejectedException(Gone);
         }
-        if (response.Status != System.Net.HttpStatusCode.OK)
+        if (response.Status != HttpStatusCode.OK)
         {
             throw new OutcomeUnknownException(attempt.RequestId);
         }
@@ -166,7 +166,7 @@ public sealed class ServerCheckout : IKasaCheckout
     /// Local journal snapshot, not the wire payload. Enums are stored as their numbers and amounts
     /// as raw decimals.
     /// </summary>
-    internal static string JournalRecord(InvoiceDraft draft, Melvira.Kasa.Fiscal.Invoices.ReferentDocument? referent)
+    internal static string JournalRecord(InvoiceDraft draft, ReferentDocument? referent)
         => new JsonObject
         {
             ["invoiceType"] = (int)draft.Kind,
@@ -176,15 +176,15 @@ public sealed class ServerCheckout : IKasaCheckout
             ["referentDocumentNumber"] = referent?.Number,
             ["referentDocumentDT"] = referent?.SdcDateTime,
 
-            ["items"] = new JsonArray(draft.Lines.Select(l => (JsonNode)new JsonObject
+            ["items"] = new JsonArray(draft.Lines.Select(l => new JsonObject
             {
                 ["name"] = l.Name,
                 ["quantity"] = l.Quantity,
                 ["unitPrice"] = l.UnitPrice,
-                ["labels"] = new JsonArray(l.Labels.Select(x => (JsonNode)JsonValue.Create(x)).ToArray()),
+                ["labels"] = new JsonArray(l.Labels.Select(x => JsonValue.Create(x)).ToArray()),
                 ["gtin"] = l.Gtin,
             }).ToArray()),
-            ["payment"] = new JsonArray(draft.Payments.Select(p => (JsonNode)new JsonObject
+            ["payment"] = new JsonArray(draft.Payments.Select(p => new JsonObject
             {
                 ["paymentType"] = (int)p.Kind,
                 ["amount"] = p.Amount,
@@ -198,7 +198,7 @@ public sealed class ServerCheckout : IKasaCheckout
     /// </summary>
     internal static Dictionary<string, object?> Payload(
         string requestId, string cashierId, InvoiceDraft draft,
-        Melvira.Kasa.Fiscal.Invoices.ReferentDocument? referent
+        ReferentDocument? referent
     ) => new()
     {
         ["external_id"] = requestId,
@@ -287,15 +287,15 @@ public sealed class ServerCheckout : IKasaCheckout
         return new IssuedReceipt(attempt, result);
     }
 
-    private PfrRejectedException Rejected(IssueAttempt attempt, System.Net.HttpStatusCode status, string body)
+    private PfrRejectedException Rejected(IssueAttempt attempt, HttpStatusCode status, string body)
     {
         // 401 and 429 get fixed cashier messages. Every other status uses the server's own text,
         // and the status code only when there is none.
         var message = status switch
         {
-            System.Net.HttpStatusCode.Unauthorized
+            HttpStatusCode.Unauthorized
                 => "Kasa je opozvana u portalu. Obratite se vlasniku.",
-            System.Net.HttpStatusCode.TooManyRequests
+            HttpStatusCode.TooManyRequests
                 => "Previše računa u kratkom roku. Sačekajte minut.",
             _ => Message(body) ?? $"Server je odbio račun ({(int)status}).",
         };

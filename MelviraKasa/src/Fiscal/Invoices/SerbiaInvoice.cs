@@ -72,7 +72,7 @@ public static partial class BuyerIdentification
         if (!BuyerCodes.ContainsKey(code))
             return $"Šifra ID-a kupca {code} ne postoji u šifarniku Poreske uprave.";
         // Codes without a rule of their own only need a document-style number.
-        string? error = code switch
+        return code switch
         {
             "10" => Invoices.Pib.IsValid(digits) ? null : "PIB kupca nije ispravan.",
             "11" => Jmbg().IsMatch(digits) ? null : "JMBG ima 13 cifara.",
@@ -80,7 +80,6 @@ public static partial class BuyerIdentification
                 ? null : "Za šifru 12 unosi se PIB:JBKJS (9 cifara ispravnog PIB-a, dvotačka, 5 cifara JBKJS).",
             _ => Document().IsMatch(digits) ? null : "Broj dokumenta kupca sadrži nedozvoljene znakove.",
         };
-        return error;
     }
 
     /// <summary>

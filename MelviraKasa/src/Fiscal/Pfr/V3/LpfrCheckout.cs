@@ -27,7 +27,7 @@ public sealed class LpfrTrainingCheckout
     /// Web defaults write camelCase property names. The anonymous payload already uses those names,
     /// and dictionary keys are written as given.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private readonly LpfrClient device;
     private readonly ITrainingJournal journal;
@@ -131,7 +131,7 @@ public sealed class LpfrTrainingCheckout
         // this device key.
         if (!IsSandbox || original.Attempt.Device != deviceId)
             throw new InvalidOperationException("Izaberite sačuvani račun sa ovog razvojnog L-PFR-a.");
-        using var json = System.Text.Json.JsonDocument.Parse(original.Attempt.RequestBody);
+        using var json = JsonDocument.Parse(original.Attempt.RequestBody);
         var source = json.RootElement;
         var kind = source.GetProperty("invoiceType").GetInt32();
         var transaction = source.GetProperty("transactionType").GetInt32();
