@@ -15,9 +15,9 @@ internal static class DeviceCredentials
     {
         // The file name is the first 16 hex digits of a SHA-256 over scheme, host and port only,
         // so API URLs that differ only in path share one pairing.
-        var host = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(api.GetLeftPart(UriPartial.Authority))))[..16];
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(api.GetLeftPart(UriPartial.Authority))))[..16];
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Example Vendor", "MELVIRA", "Uparivanje", host + ".bin");
+            "Example Vendor", "MELVIRA", "Uparivanje", hash + ".bin");
     }
 
     public static DevicePairing? Load(Uri api)
