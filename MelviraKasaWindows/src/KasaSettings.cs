@@ -15,7 +15,7 @@ internal sealed record KasaSettings(Uri? Api, string? Printer, int PaperWidth, b
         ? JsonSerializer.Deserialize<KasaSettings>(File.ReadAllBytes(FileName)) ?? Default
         : Default;
 
-    private static KasaSettings Default => new(null, null, 384, false);
+    public static KasaSettings Default => new(null, null, 384, false);
 
     public void Save() => WriteFile(FileName, JsonSerializer.SerializeToUtf8Bytes(this));
 

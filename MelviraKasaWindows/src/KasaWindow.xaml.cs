@@ -23,7 +23,7 @@ public partial class KasaWindow : Window
     private static readonly string CatalogFile = Path.Combine(KasaSettings.Folder, "katalog.json");
     private readonly FileReceiptJournal journal = new(Path.Combine(KasaSettings.Folder, "Žurnal"));
     private readonly List<DraftLine> lines = [];
-    private KasaSettings settings = new(null, null, 384, false);
+    private KasaSettings settings = KasaSettings.Default;
     private DevicePairing? pairing;
     private LocalCatalog? catalog;
     private CatalogCashier? cashier;
